@@ -26,13 +26,14 @@ namespace TeXFileType
                     if (dialog.UseTexet == true)
                     {
                         sw.WriteLine(@"\documentclass[unicode, 12pt, a4paper, oneside, fleqn]{article}");
+                        sw.WriteLine(@"\usepackage{graphicx}");
                         sw.WriteLine(@"\usepackage{polyglossia}");
                         sw.WriteLine(@"\setmainfont{DejaVu Serif}");
                         sw.WriteLine(@"\setsansfont{DejaVu Sans}");
                         sw.WriteLine(@"\setmonofont{DejaVu Sans Mono}");
                         sw.WriteLine(@"\defaultfontfeatures{Scale=MatchLowercase, Mapping=tex-text}");
-                        sw.WriteLine(@"\setdefaultlanguage[spelling=modern]{english}");
-                        sw.WriteLine(@"\setotherlanguage{russian}");
+                        sw.WriteLine(@"\setdefaultlanguage{english}");
+                        sw.WriteLine(@"\setotherlanguage[spelling=modern]{russian}");
                     }
                     else
                     {
@@ -49,6 +50,7 @@ namespace TeXFileType
                         sw.WriteLine(@"%\usepackage[T2A]{fontenc}");
                         sw.WriteLine(@"\usepackage[english]{babel}");
                     }
+                    sw.WriteLine(@"\usepackage{amsmath}");
                     sw.WriteLine(@"%% Author, title and version of the document");
                     sw.WriteLine(@"\def\mytitle{SMath Studio Document}");
                     sw.WriteLine(@"\def\theauthor{SMath}");

@@ -103,7 +103,7 @@ public class TexFileTypeTests
         string text = File.ReadAllText(Save(false, new RegionBase("text", "One"), new RegionBase("text", "Two")));
 
         Assert.StartsWith("\\documentclass[a4paper,12pt]{article}\n\\usepackage{graphicx}\n\\usepackage[mathletters]{ucs}\n\\usepackage[utf8x]{inputenc}\n", text);
-        Assert.Contains("\\usepackage[english]{babel}\n", text);
+        Assert.Contains("\\usepackage[english]{babel}\n\\usepackage{amsmath}\n", text);
         Assert.DoesNotContain("polyglossia", text);
         Assert.Contains("\\title{\\mytitle}\n", text);
         Assert.Contains("\\usepackage{fancyhdr}\n", text);
@@ -115,7 +115,8 @@ public class TexFileTypeTests
     {
         string text = File.ReadAllText(Save(true, new RegionBase("text", "One")));
 
-        Assert.StartsWith("\\documentclass[unicode, 12pt, a4paper, oneside, fleqn]{article}\n\\usepackage{polyglossia}\n\\setmainfont{DejaVu Serif}\n", text);
+        Assert.StartsWith("\\documentclass[unicode, 12pt, a4paper, oneside, fleqn]{article}\n\\usepackage{graphicx}\n\\usepackage{polyglossia}\n", text);
+        Assert.Contains("\\setdefaultlanguage{english}\n\\setotherlanguage[spelling=modern]{russian}\n\\usepackage{amsmath}\n", text);
         Assert.DoesNotContain("inputenc", text);
         Assert.Contains("\\usepackage{fancyhdr}\n", text);
         Assert.EndsWith("\\thispagestyle{empty}\nOne\n\n\\end{document}\n", text);
