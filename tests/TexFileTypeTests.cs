@@ -62,7 +62,8 @@ public class TexFileTypeTests
     static string[] Equations(params Term[][] equations)
     {
         string text = File.ReadAllText(Save(false, equations.Select(terms => new RegionEvaluable(terms)).ToArray()));
-        string body = text.Substring(text.IndexOf(@"\thispagestyle{empty}") + 22);
+        const string start = "\\thispagestyle{empty}\n";
+        string body = text.Substring(text.IndexOf(start) + start.Length);
         return body.Split(new[] { "\n\n" }, StringSplitOptions.None).Take(equations.Length)
             .Select(eq => eq.Trim('$')).ToArray();
     }
