@@ -13,11 +13,6 @@ static class Program
         return new Term(text, TermType.Variable, 0);
     }
 
-    static Term F(string text, TermType type, int childCount)
-    {
-        return new Term(text, type, childCount);
-    }
-
     [STAThread]
     static int Main(string[] args)
     {
@@ -35,12 +30,13 @@ static class Program
         RegionBase[] regions = {
             new RegionBase("text", "A worksheet saved by the example."),
             // y:a/sqrt(x)
-            new RegionEvaluable(new[] { V("y"), V("a"), V("x"), F(Functions.Sqrt, TermType.Function, 1),
-                F("/", TermType.Operator, 2), F(":", TermType.Operator, 2) }),
+            new RegionEvaluable(new[] { V("y"), V("a"), V("x"), new Term(Functions.Sqrt, TermType.Function, 1),
+                new Term("/", TermType.Operator, 2), new Term(":", TermType.Operator, 2) }),
             // g(x, 2)
-            new RegionEvaluable(new[] { V("x"), V("2"), F("g", TermType.Function, 2) }),
+            new RegionEvaluable(new[] { V("x"), V("2"), new Term("g", TermType.Function, 2) }),
             // a 2 by 2 matrix
-            new RegionEvaluable(new[] { V("1"), V("2"), V("3"), V("4"), V("2"), V("2"), F(Functions.Mat, TermType.Function, 6) }),
+            new RegionEvaluable(new[] { V("1"), V("2"), V("3"), V("4"), V("2"), V("2"),
+                new Term(Functions.Mat, TermType.Function, 6) }),
             new RegionBase("picture", "A picture region")
         };
 

@@ -14,12 +14,10 @@ namespace SMath.Manager
     {
         public AssemblyInfo(string name, Version version, Guid guid)
         {
-            Name = name;
             Version = version;
             Guid = guid;
         }
 
-        public string Name { get; }
         public Version Version { get; }
         public Guid Guid { get; }
     }
