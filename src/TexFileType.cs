@@ -302,10 +302,11 @@ namespace TeXFileType
                 else if (terms[i].Type == TermType.Variable)
                 {
                     // A quoted variable is a string literal; Length above one keeps a single quote
-                    // character out of this branch.
+                    // character out of this branch. Only its quotes are stripped: a decimal symbol
+                    // in text mode stays as it is.
                     if (terms[i].Text.Length > 1 && terms[i].Text.StartsWith("\"") && terms[i].Text.EndsWith("\""))
                     {
-                        txt += "\\text{" + CorrectName(terms[i].Text) + "}";
+                        txt += "\\text{" + terms[i].Text.Trim("\"".ToCharArray()) + "}";
                     }
                     else
                     {

@@ -231,11 +231,13 @@ public class TexFileTypeTests
             "\\left(a+b\\right)",
             "v_{max}",
             "\\text{hi}",
+            "\\text{v.max}",
             "3.5"
         }, Equations(
             E("a", "b", Op("+"), new Term("(", TermType.Bracket, 1)),
             E("v.max"),
             E("\"hi\""),
+            E("\"v.max\""),
             E("3.5")));
     }
 }
