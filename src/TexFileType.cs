@@ -115,8 +115,11 @@ namespace TeXFileType
                                 // save's PNGs with the same index are overwritten.
                                 string name1 = enumerator.CurrentIndex.ToString();
                                 string name1png = name1 + ".png";
-                                Image image = new Bitmap(enumerator.Current.DrawToBitmap());
-                                image.Save(path3 + name1png, ImageFormat.Png);
+                                using (Bitmap drawn = enumerator.Current.DrawToBitmap())
+                                using (Image image = new Bitmap(drawn))
+                                {
+                                    image.Save(path3 + name1png, ImageFormat.Png);
+                                }
                                 sw.WriteLine(@"\begin{center}");
                                 sw.WriteLine(@"\begin{figure}[h!]");
                                 sw.WriteLine(@"\includegraphics[width=\textwidth]{" + path2 + name1png + "}");
