@@ -12,7 +12,7 @@ namespace TeXFileType
             InitializeComponent();
         }
 
-        public bool UseTexet
+        public bool UseXetex
         {
             get { return cbUseXetex.Checked; }
         }

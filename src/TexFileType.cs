@@ -23,7 +23,7 @@ namespace TeXFileType
                     // XeTeX branch loads fonts through polyglossia and fontspec names; the other
                     // branch relies on inputenc with utf8x, which needs the ucs package loaded
                     // first.
-                    if (dialog.UseTexet == true)
+                    if (dialog.UseXetex == true)
                     {
                         sw.WriteLine(@"\documentclass[unicode, 12pt, a4paper, oneside, fleqn]{article}");
                         sw.WriteLine(@"\usepackage{graphicx}");

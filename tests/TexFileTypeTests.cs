@@ -173,7 +173,7 @@ public class TexFileTypeTests
         using (AnswerDialog(true))
         {
             Assert.Equal(DialogResult.OK, dialog.ShowDialog());
-            Assert.True(dialog.UseTexet);
+            Assert.True(dialog.UseXetex);
         }
         Assert.Equal("Options, modal, Use XeTeX, Enter presses OK", dialogsSeen.Last());
     }
