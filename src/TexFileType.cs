@@ -250,14 +250,14 @@ namespace TeXFileType
                                         {
                                             // The last two children hold the dimensions as
                                             // single-term numbers; the rest are the elements in
-                                            // order. The column format is built from nrow and rows
-                                            // break every nrow elements, e.g. six elements with
-                                            // nrow 3 give two lines of three.
-                                            int ncol = Convert.ToInt32(childs[childs.Length - 2][0].Text);
-                                            int nrow = Convert.ToInt32(childs[childs.Length - 1][0].Text);
+                                            // order. The column format is built from ncol and rows
+                                            // break every ncol elements, e.g. six elements with
+                                            // ncol 3 give two lines of three.
+                                            int nrow = Convert.ToInt32(childs[childs.Length - 2][0].Text);
+                                            int ncol = Convert.ToInt32(childs[childs.Length - 1][0].Text);
                                             string res = string.Empty;
                                             string format = string.Empty;
-                                            for (int kc = 0; kc < nrow; kc++)
+                                            for (int kc = 0; kc < ncol; kc++)
                                             {
                                                 format += "c";
                                             }
@@ -268,7 +268,7 @@ namespace TeXFileType
                                                 // does not end with an empty row.
                                                 if (k != childs.Length - 3)
                                                 {
-                                                    if ((k + 1) % nrow == 0)
+                                                    if ((k + 1) % ncol == 0)
                                                     {
                                                         res += " \\\\" + System.Environment.NewLine;
                                                     }
