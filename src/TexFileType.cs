@@ -85,10 +85,10 @@ namespace TeXFileType
                     string path = name + Path.DirectorySeparatorChar;
                     // The include path uses a forward slash whatever the platform separator,
                     // because LaTeX reads "/" in file names.
-                    string path2 = name + "/";
+                    string includeFolder = name + "/";
                     // Cuts the file name (name plus four) off the end of the full path and appends
                     // the image folder, e.g. "C:\w\calc.tex" gives "C:\w\calc\".
-                    string path3 = context.FullName.Remove(context.FullName.Length - (4 + name.Length), 4 + name.Length) + path;
+                    string imageFolder = context.FullName.Remove(context.FullName.Length - (4 + name.Length), 4 + name.Length) + path;
 
                     while (enumerator.MoveNext())
                     {
@@ -109,22 +109,22 @@ namespace TeXFileType
                             default:
                                 // Created lazily, only when a region needs an image; repeated
                                 // calls do nothing if the folder exists.
-                                Directory.CreateDirectory(path3);
+                                Directory.CreateDirectory(imageFolder);
                                 // Region index names both the PNG and the figure label, so each
                                 // saved image and label is unique within one save; an earlier
                                 // save's PNGs with the same index are overwritten.
-                                string name1 = enumerator.CurrentIndex.ToString();
-                                string name1png = name1 + ".png";
+                                string index = enumerator.CurrentIndex.ToString();
+                                string pngName = index + ".png";
                                 using (Bitmap drawn = enumerator.Current.DrawToBitmap())
                                 using (Image image = new Bitmap(drawn))
                                 {
-                                    image.Save(path3 + name1png, ImageFormat.Png);
+                                    image.Save(imageFolder + pngName, ImageFormat.Png);
                                 }
                                 sw.WriteLine(@"\begin{center}");
                                 sw.WriteLine(@"\begin{figure}[h!]");
-                                sw.WriteLine(@"\includegraphics[width=\textwidth]{" + path2 + name1png + "}");
+                                sw.WriteLine(@"\includegraphics[width=\textwidth]{" + includeFolder + pngName + "}");
                                 sw.WriteLine(@"\caption{Type figure caption here}");
-                                sw.WriteLine(@"\label{fig:" + name1 + "}");
+                                sw.WriteLine(@"\label{fig:" + index + "}");
                                 sw.WriteLine(@"\end{figure}");
                                 sw.WriteLine(@"\end{center}");
                                 break;
