@@ -331,7 +331,7 @@ namespace TeXFileType
             name = name.TrimStart("'".ToCharArray());
             name = name.Trim("\"".ToCharArray());
 
-            if (name.Length > 0 && name[0] != "\"".ToCharArray()[0] && name[0] != GlobalParams.DecimalSymbol && !Char.IsDigit(name[0]))
+            if (name.Length > 0 && name[0] != '"' && name[0] != GlobalParams.DecimalSymbol && !Char.IsDigit(name[0]))
             {
                 int p = name.IndexOf(GlobalParams.DecimalSymbol);
                 if (p != -1)
